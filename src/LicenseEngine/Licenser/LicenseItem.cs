@@ -92,7 +92,7 @@ namespace NationalInstruments.LicenseEngine
 
         private string GetLicenseFromType(Type licenseProvider, Guid licenseMode)
         {
-            string[] array = this.GetLicenseArray(licenseProvider, licenseMode);
+            string[] licenseRing = this.GetLicenseArray(licenseProvider, licenseMode);
             try
             {
                 _fileName = (string)licenseProvider.InvokeMember("FileName",
@@ -104,7 +104,7 @@ namespace NationalInstruments.LicenseEngine
                 Licenser.WriteLog(string.Format("The type {0} does not contain the required 'FileName' field.", licenseProvider.Name), true);
             }
 
-            return array[array.Length-1];
+            return licenseRing[licenseRing.Length-1];
         }
         #endregion
 
@@ -121,22 +121,22 @@ namespace NationalInstruments.LicenseEngine
 			if(!System.IO.Directory.GetParent(licenseFile).Exists)
                 Licenser.WriteLog("Install directory does not exist", true);
 			
-			string str, licenseInfo;
+			string licenseText, licenseInfo;
 			if(EvalGuid == _licenseMode)
 			{
 				DateTime now = DateTime.Now;
 				string today = now.ToString(CultureInfo.InvariantCulture);
-				str = string.Format("{0}{1}.{2}[{3}],{4}", new object[] {_licenseString, _version.Major, _version.Minor, today, LicenseStringAdd});
+				licenseText = string.Format("{0}{1}.{2}[{3}],{4}", new object[] {_licenseString, _version.Major, _version.Minor, today, LicenseStringAdd});
 			}
 			else
 			{
-				str = string.Format("{0}{1}.{2},{3}", new object[] {_licenseString, _version.Major, _version.Minor, LicenseStringAdd});
+				licenseText = string.Format("{0}{1}.{2},{3}", new object[] {_licenseString, _version.Major, _version.Minor, LicenseStringAdd});
 			}
 
             licenseInfo = (string)_licenserHelper.InvokeMember("Encrypt",
                 System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static |
                 System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.InvokeMethod,
-                null, null, new object[] { str });
+                null, null, new object[] { licenseText });
 
 			if (File.Exists(licenseFile) 
 				&& (File.GetAttributes(licenseFile) & FileAttributes.ReadOnly) == FileAttributes.ReadOnly)
