@@ -126,11 +126,11 @@ namespace NationalInstruments.LicenseEngine
 			{
 				DateTime now = DateTime.Now;
 				string today = now.ToString(CultureInfo.InvariantCulture);
-				licenseText = string.Format("{0}{1}.{2}[{3}],{4}", new object[] {_licenseString, _version.Major, _version.Minor, today, LicenseStringAdd});
+				licenseText = string.Format("{0}{1}.{2}[{3}],{4}", _licenseString, _version.Major, _version.Minor, today, LicenseStringAdd);
 			}
 			else
 			{
-				licenseText = string.Format("{0}{1}.{2},{3}", new object[] {_licenseString, _version.Major, _version.Minor, LicenseStringAdd});
+				licenseText = string.Format("{0}{1}.{2},{3}", _licenseString, _version.Major, _version.Minor, LicenseStringAdd);
 			}
 
             licenseInfo = (string)_licenserHelper.InvokeMember("Encrypt",
